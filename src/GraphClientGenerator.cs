@@ -1,5 +1,6 @@
 namespace Brateria.Sharepoint
 {
+    using System;
     using Azure.Identity;
     using Microsoft.Graph;
 
@@ -12,7 +13,8 @@ namespace Brateria.Sharepoint
         {
             // Client-secret credentials sign in as the application itself, with no user involved.
             var credential = new ClientSecretCredential(tenantId, clientId, clientSecret);
-            return new GraphServiceClient(credential);
+            // GRAPH_BASE_URL points the client at another Graph endpoint; unset, Graph's own address is kept.
+            return new GraphServiceClient(credential, null, Environment.GetEnvironmentVariable("GRAPH_BASE_URL"));
         }
     }
 }
