@@ -29,6 +29,7 @@ namespace Brateria.Sharepoint.Tests
         public void Dispose()
         {
             _standIn.Dispose();
+            Directory.Delete(_root, true);
         }
 
         private (GraphStandIn, string) Start(string? creatorEmail)
@@ -99,7 +100,7 @@ namespace Brateria.Sharepoint.Tests
         public async Task UploadSPFile_BothForms()
         {
             var (service, driveId) = await Connect(_baseUrl);
-            var local = Directory.CreateTempSubdirectory().FullName + "/report.pdf";
+            var local = _root + "/report.pdf";
             File.WriteAllText(local, "report");
 
             await service.UploadSPFile(driveId, "Inbox/", local);
@@ -208,7 +209,7 @@ namespace Brateria.Sharepoint.Tests
         public async Task DownloadAndMoveAllFilesInSPFolder_FetchesAndMovesEveryFile()
         {
             Make("Inbox/a.txt", "Inbox/b.txt", "Inbox/Processing/");
-            var local = Directory.CreateTempSubdirectory().FullName;
+            var local = Directory.CreateDirectory(_root + "/Local").FullName;
             var (service, driveId) = await Connect(_baseUrl);
 
             await service.DownloadAndMoveAllFilesInSPFolder(driveId, "Inbox", local);
