@@ -44,7 +44,7 @@ namespace Brateria.Sharepoint
 
         public async Task<bool> DownloadSPFile(string driveId, string fileId, string fileName)
         {
-            var stream = await _graphClient.Drives[driveId].Items[fileId].Content.GetAsync();
+            using var stream = await _graphClient.Drives[driveId].Items[fileId].Content.GetAsync();
 
             using var fileStream = new FileStream(fileName, FileMode.Create, FileAccess.Write);
             await stream.CopyToAsync(fileStream);
@@ -167,9 +167,13 @@ namespace Brateria.Sharepoint
         {
             var folderItem = await _graphClient.Drives[driveId].Root.ItemWithPath(folderPath.Trim('/')).Children.GetAsync();
 
+            // Graph returns children a page at a time; the iterator follows every page.
+            var items = new List<DriveItem>();
+            await PageIterator<DriveItem, DriveItemCollectionResponse>.CreatePageIterator(_graphClient, folderItem, item => { items.Add(item); return true; }).IterateAsync();
+
             List<FileItem> fileList = new List<FileItem>();
 
-            foreach (var item in folderItem.Value)
+            foreach (var item in items)
             {
                 // Only files are listed; subfolders and other items are skipped.
                 if (item.File != null)
@@ -205,10 +209,14 @@ namespace Brateria.Sharepoint
         {
             var folderItem = await _graphClient.Drives[driveId].Root.ItemWithPath(folderPath.Trim('/')).Children.GetAsync();
 
+            // Graph returns children a page at a time; the iterator follows every page.
+            var items = new List<DriveItem>();
+            await PageIterator<DriveItem, DriveItemCollectionResponse>.CreatePageIterator(_graphClient, folderItem, item => { items.Add(item); return true; }).IterateAsync();
+
             List<FileItem> fileList = new List<FileItem>();
             // Folders are listed only when the creator carries an email, so folders created
             // without one are left out.
-            foreach (var item in folderItem.Value)
+            foreach (var item in items)
             {
                 // Get the creator's email if available
                 object? emailValue = null;
@@ -243,9 +251,13 @@ namespace Brateria.Sharepoint
             // "root" addresses the drive's top-level folder by its alias rather than by path.
             var folderItem = await _graphClient.Drives[driveId].Items["root"].Children.GetAsync();
 
+            // Graph returns children a page at a time; the iterator follows every page.
+            var items = new List<DriveItem>();
+            await PageIterator<DriveItem, DriveItemCollectionResponse>.CreatePageIterator(_graphClient, folderItem, item => { items.Add(item); return true; }).IterateAsync();
+
             List<FileItem> fileList = new List<FileItem>();
 
-            foreach (var item in folderItem.Value)
+            foreach (var item in items)
             {
                 // Get the creator's email if available
                 object? emailValue = null;

@@ -38,7 +38,8 @@ namespace Brateria.Sharepoint.Tests
             probe.Start();
             var port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            return (new GraphStandIn(_root, $"http://127.0.0.1:{port}/", creatorEmail), $"http://127.0.0.1:{port}/v1.0");
+            // One child a page, so a listing of two or more items has to follow every page.
+            return (new GraphStandIn(_root, $"http://127.0.0.1:{port}/", creatorEmail, 1), $"http://127.0.0.1:{port}/v1.0");
         }
 
         // Builds the service as a caller does, then looks up the site and the drive.

@@ -20,6 +20,7 @@ namespace Stubs
     {
         private readonly string _folder;
         private readonly string? _creatorEmail;
+        private readonly int _pageSize;
         private readonly HttpListener _listener = new HttpListener();
 
         // Arguments: <folder> <url prefix> [<creator email>], e.g. demo http://127.0.0.1:5080/ alice@contoso.com
@@ -31,10 +32,12 @@ namespace Stubs
         }
 
         // Serves the folder at the prefix until disposed; with a creator email, every item says that user created it.
-        public GraphStandIn(string folder, string prefix, string? creatorEmail)
+        // A folder's children come pageSize at a time, 200 as from Graph unless given.
+        public GraphStandIn(string folder, string prefix, string? creatorEmail, int pageSize = 200)
         {
             _folder = Path.GetFullPath(folder);
             _creatorEmail = creatorEmail;
+            _pageSize = pageSize;
             _listener.Prefixes.Add(prefix);
             _listener.Start();
             _ = Serve();
@@ -62,7 +65,7 @@ namespace Stubs
                 try
                 {
                     var path = Uri.UnescapeDataString(context.Request.RawUrl!.Split('?')[0]);
-                    reply = Answer(context.Request.HttpMethod, Regex.Replace(path, "^/v1\\.0/", ""), context.Request.InputStream);
+                    reply = Answer(context.Request.HttpMethod, Regex.Replace(path, "^/v1\\.0/", ""), context.Request.InputStream, context.Request.Url!);
                 }
                 catch (Exception e)
                 {
@@ -76,7 +79,7 @@ namespace Stubs
             }
         }
 
-        private (int, object) Answer(string method, string path, Stream body)
+        private (int, object) Answer(string method, string path, Stream body, Uri url)
         {
             // sites/{hostname}:{site path}, or sites/{site id}/drives
             var m = Regex.Match(path, "^sites/(?:([^/:]+):(.*)|([^/]+)/drives)$");
@@ -115,7 +118,16 @@ namespace Stubs
                 case "GET":
                     return (200, Item(driveId, item));
                 case "GET/children":
-                    return (200, List(Directory.GetFileSystemEntries(full).Order().Select(e => Item(driveId, Join(item, Path.GetFileName(e))))));
+                    // A page starts at the index in $skiptoken; @odata.nextLink asks for the next one while any are left.
+                    var entries = Directory.GetFileSystemEntries(full).Order().ToArray();
+                    var token = Regex.Match(url.Query, "skiptoken=(\\d+)");
+                    var skip = token.Success ? int.Parse(token.Groups[1].Value) : 0;
+                    var page = List(entries.Skip(skip).Take(_pageSize).Select(e => Item(driveId, Join(item, Path.GetFileName(e)))));
+                    if (skip + _pageSize < entries.Length)
+                    {
+                        page["@odata.nextLink"] = $"{url.GetLeftPart(UriPartial.Path)}?$skiptoken={skip + _pageSize}";
+                    }
+                    return (200, page);
                 case "GET/content":
                     return (200, File.ReadAllBytes(full));
                 case "PUT/content":
