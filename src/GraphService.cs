@@ -167,13 +167,9 @@ namespace Brateria.Sharepoint
         {
             var folderItem = await _graphClient.Drives[driveId].Root.ItemWithPath(folderPath.Trim('/')).Children.GetAsync();
 
-            // Graph returns children a page at a time; the iterator follows every page.
-            var items = new List<DriveItem>();
-            await PageIterator<DriveItem, DriveItemCollectionResponse>.CreatePageIterator(_graphClient, folderItem, item => { items.Add(item); return true; }).IterateAsync();
-
             List<FileItem> fileList = new List<FileItem>();
 
-            foreach (var item in items)
+            foreach (var item in await GetAllPages(folderItem))
             {
                 // Only files are listed; subfolders and other items are skipped.
                 if (item.File != null)
@@ -209,14 +205,10 @@ namespace Brateria.Sharepoint
         {
             var folderItem = await _graphClient.Drives[driveId].Root.ItemWithPath(folderPath.Trim('/')).Children.GetAsync();
 
-            // Graph returns children a page at a time; the iterator follows every page.
-            var items = new List<DriveItem>();
-            await PageIterator<DriveItem, DriveItemCollectionResponse>.CreatePageIterator(_graphClient, folderItem, item => { items.Add(item); return true; }).IterateAsync();
-
             List<FileItem> fileList = new List<FileItem>();
             // Folders are listed only when the creator carries an email, so folders created
             // without one are left out.
-            foreach (var item in items)
+            foreach (var item in await GetAllPages(folderItem))
             {
                 // Get the creator's email if available
                 object? emailValue = null;
@@ -251,13 +243,9 @@ namespace Brateria.Sharepoint
             // "root" addresses the drive's top-level folder by its alias rather than by path.
             var folderItem = await _graphClient.Drives[driveId].Items["root"].Children.GetAsync();
 
-            // Graph returns children a page at a time; the iterator follows every page.
-            var items = new List<DriveItem>();
-            await PageIterator<DriveItem, DriveItemCollectionResponse>.CreatePageIterator(_graphClient, folderItem, item => { items.Add(item); return true; }).IterateAsync();
-
             List<FileItem> fileList = new List<FileItem>();
 
-            foreach (var item in items)
+            foreach (var item in await GetAllPages(folderItem))
             {
                 // Get the creator's email if available
                 object? emailValue = null;
@@ -326,6 +314,14 @@ namespace Brateria.Sharepoint
             };
 
             await _graphClient.Drives[driveId].Items[folderId].PatchAsync(updateItem);
+        }
+
+        // Graph returns children a page at a time; the iterator follows every page from the first.
+        private async Task<List<DriveItem>> GetAllPages(DriveItemCollectionResponse firstPage)
+        {
+            var items = new List<DriveItem>();
+            await PageIterator<DriveItem, DriveItemCollectionResponse>.CreatePageIterator(_graphClient, firstPage, item => { items.Add(item); return true; }).IterateAsync();
+            return items;
         }
     }
 }
