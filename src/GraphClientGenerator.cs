@@ -7,7 +7,7 @@ namespace Brateria.Sharepoint
     /// <summary>
     /// Builds the Graph client used by GraphService from app credentials.
     /// </summary>
-    class GraphClientGenerator()
+    class GraphClientGenerator
     {
         internal static GraphServiceClient GenerateGraphClient(string clientId, string tenantId, string clientSecret)
         {
