@@ -164,11 +164,11 @@ namespace Brateria.Sharepoint
 
         public async Task<List<FileItem>> GetAllFilesInSPFolderAsList(string driveId, string folderPath)
         {
-            var folderItem = await _graphClient.Drives[driveId].Root.ItemWithPath(folderPath.Trim('/')).Children.GetAsync();
+            var children = await _graphClient.Drives[driveId].Root.ItemWithPath(folderPath.Trim('/')).Children.GetAsync();
 
             List<FileItem> fileList = new List<FileItem>();
 
-            foreach (var item in await GetAllPages(folderItem))
+            foreach (var item in await GetAllPages(children))
             {
                 // Only files are listed; subfolders and other items are skipped.
                 if (item.File != null)
@@ -202,12 +202,12 @@ namespace Brateria.Sharepoint
 
         public async Task<List<FileItem>> GetAllFoldersInSPFolderAsList(string driveId, string folderPath)
         {
-            var folderItem = await _graphClient.Drives[driveId].Root.ItemWithPath(folderPath.Trim('/')).Children.GetAsync();
+            var children = await _graphClient.Drives[driveId].Root.ItemWithPath(folderPath.Trim('/')).Children.GetAsync();
 
             List<FileItem> fileList = new List<FileItem>();
             // Folders are listed only when the creator carries an email, so folders created
             // without one are left out.
-            foreach (var item in await GetAllPages(folderItem))
+            foreach (var item in await GetAllPages(children))
             {
                 // Get the creator's email if available
                 object? emailValue = null;
@@ -240,11 +240,11 @@ namespace Brateria.Sharepoint
         public async Task<List<FileItem>> GetAllFoldersInSPDriveRootAsList(string driveId)
         {
             // "root" addresses the drive's top-level folder by its alias rather than by path.
-            var folderItem = await _graphClient.Drives[driveId].Items["root"].Children.GetAsync();
+            var children = await _graphClient.Drives[driveId].Items["root"].Children.GetAsync();
 
             List<FileItem> fileList = new List<FileItem>();
 
-            foreach (var item in await GetAllPages(folderItem))
+            foreach (var item in await GetAllPages(children))
             {
                 // Get the creator's email if available
                 object? emailValue = null;
